@@ -82,6 +82,10 @@ static FILE *open_file(const uint16_t *name, const char *mode) {
     return file;
 }
 
+static uint32_t add_ref(ShellLink *link) {
+    return __atomic_add_fetch(&link->refs, 1, __ATOMIC_SEQ_CST);
+}
+
 static HRESULT query_interface(ShellLink *link, const Guid *iid, void **out) {
     if (!memcmp(iid, &iidUnknown, sizeof(Guid)) || !memcmp(iid, &iidShellLinkW, sizeof(Guid))) {
         *out = &link->shellLink;
@@ -91,12 +95,8 @@ static HRESULT query_interface(ShellLink *link, const Guid *iid, void **out) {
         *out = NULL;
         return E_NOINTERFACE;
     }
-    __atomic_add_fetch(&link->refs, 1, __ATOMIC_SEQ_CST);
+    add_ref(link);
     return S_OK;
-}
-
-static uint32_t add_ref(ShellLink *link) {
-    return __atomic_add_fetch(&link->refs, 1, __ATOMIC_SEQ_CST);
 }
 
 static uint32_t release(ShellLink *link) {
