@@ -134,13 +134,14 @@ public sealed class FloatSetupFormTests : IDisposable {
         Register(refused);
         messages.Clear();
         using (FloatSetupForm form = OpenSetup()) {
-            Answering("Yes", Find<Button>(form, "Install Floater Typist").PerformClick);
+            Button install = Find<Button>(form, "Install Floater Typist");
+            Answering("Yes", install.PerformClick);
             Find<TextBox>(form, null).Text = Path.Combine(file, "Other");
-            Answering("Yes", Find<Button>(form, "Install Floater Typist").PerformClick);
+            Answering("Yes", install.PerformClick);
             Assert.Equal(3, messages.Count);
             Assert.StartsWith("Windows won't let this account install to:\r\n" + refused + "\r\n\r\nChoose another folder", messages[0]);
             Assert.StartsWith("Windows also denied access to the suggested folder:\r\n" + refused, messages[2]);
-            Assert.True(Find<Button>(form, "Install Floater Typist").Enabled);
+            Assert.True(install.Enabled);
         }
     }
 
