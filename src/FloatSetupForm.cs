@@ -6,6 +6,7 @@ using System.Drawing.Drawing2D;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -564,8 +565,8 @@ internal sealed class FloatSetupForm : Form {
         }
 
         // Uninstall only proceeds when this executable runs from the registered install folder,
-        // because the whole of selfDirectory is deleted recursively below; running a copy from
-        // anywhere else must never delete that other folder.
+        // because the files setup put in selfDirectory are deleted below; running a copy from
+        // anywhere else must never delete that other folder's files.
         if (string.IsNullOrWhiteSpace(installedDirectory) || !PathsEqual(selfDirectory, installedDirectory)) {
             MessageBox.Show("To uninstall Floater Typist, open Windows Settings > Apps, or run Float-Setup.exe from the installed folder.", "Floater Typist Setup", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
@@ -574,7 +575,7 @@ internal sealed class FloatSetupForm : Form {
         DialogResult confirmed = MessageBox.Show("Remove Floater Typist and its shortcuts for this Windows account?", "Uninstall Floater Typist", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
         if (confirmed != DialogResult.Yes) return;
 
-        // A running Float.exe would hold its file open and make the recursive delete fail after
+        // A running Float.exe would hold its file open and make the delete fail after
         // the registry entry is already gone.
         if (IsInstalledFloatRunning(Path.Combine(selfDirectory, "Float.exe"))) {
             MessageBox.Show("Close Floater Typist before uninstalling, then try again.", "Uninstall Floater Typist", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -593,12 +594,14 @@ internal sealed class FloatSetupForm : Form {
 
             // Replacing before building the command matters: doing it after would leave an
             // unescaped quote inside the literal.
-            string quoted = selfDirectory.Replace("'", "''");
-            // The folder path is embedded in a single-quoted PowerShell literal, where the only
-            // escape is doubling the quote, so a folder name containing an apostrophe still yields
-            // a valid command. The two-second sleep gives this process time to exit before the
-            // helper deletes the folder that holds the running setup copy.
-            string command = "Start-Sleep -Seconds 2; $p = '" + quoted + "'; if (Test-Path -LiteralPath $p) { Remove-Item -LiteralPath $p -Recurse -Force -ErrorAction Stop }";
+            string quoted = Regex.Replace(selfDirectory, "['\u2018\u2019\u201A\u201B]", "$0$0");
+            // The folder path is embedded in a single-quoted PowerShell literal, where PowerShell
+            // takes typographic single quotes as quotes too and the only escape is doubling one, so
+            // a folder name containing an apostrophe still yields a valid command. The helper waits
+            // for this process to exit, however long its last message stays open, because the
+            // running setup copy is locked until then. It deletes only the files setup installed,
+            // and the folder only once nothing else is left in it, so the user's own files stay.
+            string command = "Wait-Process -Id " + Process.GetCurrentProcess().Id + " -ErrorAction SilentlyContinue; $p = '" + quoted + "'; foreach ($n in 'Float.exe', 'Float-logo.svg', 'README.txt', 'Float-Setup.exe') { $f = Join-Path $p $n; if (Test-Path -LiteralPath $f) { Remove-Item -LiteralPath $f -Force -ErrorAction Stop } }; if ((Test-Path -LiteralPath $p) -and -not (Get-ChildItem -LiteralPath $p -Force)) { Remove-Item -LiteralPath $p -Force -ErrorAction Stop }";
             // -EncodedCommand expects Base64 of UTF-16LE text, which is what Encoding.Unicode
             // produces; encoding also avoids quoting the script on the command line.
             string encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes(command));

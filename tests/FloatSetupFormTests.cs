@@ -204,18 +204,8 @@ public sealed class FloatSetupFormTests : IDisposable {
 
     [Fact]
     public void UninstallFromInstalledFolderRemovesShortcutsEntryAndFolder() {
-        FloatSetupForm form = OpenSetup();
-        Install(form);
-        Assert.NotNull(Find<Button>(form, "Finish"));
-        // Closed and its window gone, so that the boxes below are the only ones of setup on screen.
-        form.Close();
-        Application.DoEvents();
-        // In-process the running program is the test runner, so the installed copy of setup is
-        // replaced by the real one before it is started the way the uninstall entry starts it.
-        string setup = Path.Combine(Suggested, "Float-Setup.exe");
-        File.Copy(Path.Combine(Path.GetDirectoryName(typeof(FloatSetupForm).Assembly.Location), "Float-Setup.exe"), setup, true);
-        using (Process uninstall = Process.Start(new ProcessStartInfo(Path.GetFullPath("../../stubs/run"), "\"" + setup + "\" /uninstall") { UseShellExecute = false })) {
-            AnswerWithReturn(uninstall);
+        using (Process uninstall = InstallAndStartUninstall()) {
+            AnswerWithReturn(uninstall, "Uninstall Floater Typist|Floater Typist Setup", () => uninstall.HasExited);
         }
         Assert.False(File.Exists(Path.Combine(StartDirectory, "Floater Typist.lnk")));
         Assert.False(File.Exists(Path.Combine(Desktop, "Floater Typist.lnk")));
@@ -223,6 +213,38 @@ public sealed class FloatSetupFormTests : IDisposable {
             Assert.Null(key);
         }
         Assert.False(WaitFor(() => Directory.Exists(Suggested), exists => !exists, 20));
+    }
+
+    [Fact]
+    public void UninstallKeepsUserFilesAndWaitsForSetupToExit() {
+        string own = Path.Combine(Suggested, "notes.txt");
+        Directory.CreateDirectory(Suggested);
+        File.WriteAllText(own, "mine");
+        string setup = Path.Combine(Suggested, "Float-Setup.exe");
+        using (Process uninstall = InstallAndStartUninstall()) {
+            AnswerWithReturn(uninstall, "Uninstall Floater Typist", () => Showing("Floater Typist Setup"));
+            // The user leaves the last box open; the running copy of setup must not be deleted yet.
+            Thread.Sleep(3000);
+            Assert.True(File.Exists(setup));
+            AnswerWithReturn(uninstall, "Floater Typist Setup", () => uninstall.HasExited);
+        }
+        Assert.False(WaitFor(() => File.Exists(setup), exists => !exists, 20));
+        Assert.Equal(new[] { own }, Directory.GetFileSystemEntries(Suggested));
+    }
+
+    /// <summary>Installs to the suggested folder and starts setup from there with /uninstall.</summary>
+    private static Process InstallAndStartUninstall() {
+        FloatSetupForm form = OpenSetup();
+        Install(form);
+        Assert.NotNull(Find<Button>(form, "Finish"));
+        // Closed and its window gone, so that the boxes of the uninstall are the only ones of setup on screen.
+        form.Close();
+        Application.DoEvents();
+        // In-process the running program is the test runner, so the installed copy of setup is
+        // replaced by the real one before it is started the way the uninstall entry starts it.
+        string setup = Path.Combine(Suggested, "Float-Setup.exe");
+        File.Copy(Path.Combine(Path.GetDirectoryName(typeof(FloatSetupForm).Assembly.Location), "Float-Setup.exe"), setup, true);
+        return Process.Start(new ProcessStartInfo(Path.GetFullPath("../../stubs/run"), "\"" + setup + "\" /uninstall") { UseShellExecute = false });
     }
 
     private static FloatSetupForm OpenSetup() {
@@ -310,23 +332,32 @@ public sealed class FloatSetupFormTests : IDisposable {
     }
 
     /// <summary>
-    /// Answers the message boxes of setup started as another process, under the same display, with
-    /// Return, as a user at the keyboard would, until it exits. The key goes to the box's window, and
-    /// again while setup runs, as a key sent before a box is ready is lost.
+    /// Answers the message boxes with these titles of setup started as another process, under the
+    /// same display, with Return, as a user at the keyboard would, until done. The key goes to the
+    /// box's window, and again each second, as a key sent before a box is ready is lost.
     /// </summary>
-    private static void AnswerWithReturn(Process setup) {
-        ProcessStartInfo answer = new ProcessStartInfo("xdotool", "search --onlyvisible --name \"^(Uninstall Floater Typist|Floater Typist Setup)$\" key --window %1 Return");
+    private static void AnswerWithReturn(Process setup, string titles, Func<bool> done) {
+        ProcessStartInfo answer = new ProcessStartInfo("xdotool", "search --onlyvisible --name \"^(" + titles + ")$\" key --window %1 Return");
         // Giving the box the focus would take it from this process's own modal loops, so xdotool
         // warns that no window has it; that warning is not shown.
         answer.UseShellExecute = false;
         answer.RedirectStandardError = true;
         Stopwatch clock = Stopwatch.StartNew();
-        while (!setup.WaitForExit(1000) && clock.Elapsed.TotalSeconds < 60) {
+        while (!done() && !setup.HasExited && clock.Elapsed.TotalSeconds < 60) {
             using (Process xdotool = Process.Start(answer)) {
                 xdotool.StandardError.ReadToEnd();
                 xdotool.WaitForExit();
             }
+            setup.WaitForExit(1000);
         }
-        Assert.True(setup.HasExited);
+        Assert.True(done());
+    }
+
+    private static bool Showing(string title) {
+        using (Process xdotool = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"^" + title + "$\"") { UseShellExecute = false, RedirectStandardOutput = true })) {
+            xdotool.StandardOutput.ReadToEnd();
+            xdotool.WaitForExit();
+            return xdotool.ExitCode == 0;
+        }
     }
 }
