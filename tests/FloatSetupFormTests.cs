@@ -237,7 +237,8 @@ public sealed class FloatSetupFormTests : IDisposable {
         FloatSetupForm form = OpenSetup();
         Install(form);
         Assert.NotNull(Find<Button>(form, "Finish"));
-        // Closed and its window gone, so that the boxes of the uninstall are the only ones of setup on screen.
+        // Closed and its window gone, so that the boxes of the uninstall are the only ones of setup
+        // on screen.
         form.Close();
         Application.DoEvents();
         // In-process the running program is the test runner, so the installed copy of setup is
