@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -641,7 +640,7 @@ internal sealed class FloatSetupForm : Form {
                     // so such a process is treated as not ours.
                     if (string.Equals(Path.GetFullPath(process.MainModule.FileName), Path.GetFullPath(installedExecutable), StringComparison.OrdinalIgnoreCase)) return true;
                 } catch (InvalidOperationException) {
-                } catch (System.ComponentModel.Win32Exception) {
+                } catch (Win32Exception) {
                 }
             }
         }
